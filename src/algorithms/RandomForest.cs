@@ -226,6 +226,7 @@ namespace LungSegUtil
                 openFileStream.Close();
                 this.treeList = forest.trees;
                 this.nCategories = forest.nCategories;
+                this.rfMode = forest.rfMode;
             }
         }
 
@@ -490,14 +491,14 @@ namespace LungSegUtil
 
 
 
-        private double[] makeClassifierAndThreshold(List<int> sample, ref double threshold, List<double[]> data, List<int> givenCategories)
+        private double[] getMeanVecOfMajorityCategory(List<int> sample, List<double[]> data, List<int> givenCategories, out int choosenCategory)
         {
             int[] counter = new int[this.nCategories];
             foreach (int light in sample)
             {
                 counter[givenCategories[light]]++;
             }
-            int choosenCategory = -1;
+            choosenCategory = -1;
             int maxValue = -1;
             for (int i = 0; i < this.nCategories; i++)
             {
@@ -523,7 +524,16 @@ namespace LungSegUtil
                 {
                     meanVec[i] += data[light][i];
                 }
+                meanVec[i] /= finalSample.Count;
             }
+            return meanVec;
+        }
+
+        private double[] makeClassifierAndThreshold(List<int> sample, ref double threshold, List<double[]> data, List<int> givenCategories)
+        {
+            int choosenCategory;
+            double[] meanVec = this.getMeanVecOfMajorityCategory(sample, data, givenCategories, out choosenCategory);
+            int numberOfFeatures = meanVec.Length;
             double lengthVec = 0;
             for (int i = 0; i < numberOfFeatures; i++)
             {
@@ -567,6 +577,21 @@ namespace LungSegUtil
             return meanVec;
         }
 
+        private double[] makeMeanVecAndThreshold_EucDistGini(List<int> sample, ref double threshold, List<double[]> data, List<int> givenCategories)
+        {
+            int choosenCategory;
+            double[] meanVec = this.getMeanVecOfMajorityCategory(sample, data, givenCategories, out choosenCategory);
+            List<double> distances = new List<double>();
+            List<int> cats = new List<int>();
+            foreach (int light in sample)
+            {
+                distances.Add(this.getEucDist(meanVec, data[light]));
+                cats.Add(givenCategories[light]);
+            }
+            this.findBestThreshold_Gini(distances, cats, ref threshold);
+            return meanVec;
+        }
+
         private int findBestFeatureAndThreshold_Gini(List<int> sample, ref double bestThreshold, List<double[]> data, List<int> givenCategories, Random rnd)
         {
             int nFeatures = data[0].Length;
@@ -595,64 +620,8 @@ namespace LungSegUtil
                     cats.Add(givenCategories[sampleIndex]);
                 }
 
-                double currentBestFeatureGini = double.MaxValue;
                 double currentThreshold = 0;
-                #region search for best threshold
-                for (int t = 0; t < valsFeature.Count; t++)
-                {
-                    double threshold = valsFeature[t];
-                    double[] halfLeftProbs = new double[this.nCategories];
-                    double[] halfRightProbs = new double[this.nCategories];
-                    double cntLeft = 0;
-                    double cntRight = 0;
-
-                    #region count categories of samples left and right to current threshold
-                    for (int s = 0; s < valsFeature.Count; s++)
-                    {
-                        if (valsFeature[s] >= threshold)
-                        {
-                            halfLeftProbs[cats[s]]++;
-                            cntLeft++;
-                        }
-                        else
-                        {
-                            halfRightProbs[cats[s]]++;
-                            cntRight++;
-                        }
-                    }
-                    #endregion
-
-                    #region compute divergence to randomly fitted classifier
-                    double divergenceLeft = 0;
-                    for (int i = 0; i < this.nCategories; i++)
-                    {
-                        halfLeftProbs[i] /= cntLeft;
-                    }
-                    for (int i = 0; i < this.nCategories; i++)
-                    {
-                        divergenceLeft += halfLeftProbs[i] * (1 - halfLeftProbs[i]);
-                    }
-
-                    double divergenceRight = 0;
-                    for (int i = 0; i < this.nCategories; i++)
-                    {
-                        halfRightProbs[i] /= cntRight;
-                    }
-                    for (int i = 0; i < this.nCategories; i++)
-                    {
-                        divergenceRight += halfRightProbs[i] * (1 - halfRightProbs[i]);
-                    }
-                    #endregion
-
-                    double gini = cntLeft * divergenceLeft + cntRight * divergenceRight;
-
-                    if (gini < currentBestFeatureGini)
-                    {
-                        currentBestFeatureGini = gini;
-                        currentThreshold = threshold;
-                    }
-                }
-                #endregion
+                double currentBestFeatureGini = this.findBestThreshold_Gini(valsFeature, cats, ref currentThreshold);
 
                 if (currentBestFeatureGini < bestGini)
                 {
@@ -662,6 +631,68 @@ namespace LungSegUtil
                 }
             }
             return bestFeature;
+        }
+
+        private double findBestThreshold_Gini(List<double> valsFeature, List<int> cats, ref double currentThreshold)
+        {
+            double currentBestFeatureGini = double.MaxValue;
+            #region search for best threshold
+            for (int t = 0; t < valsFeature.Count; t++)
+            {
+                double threshold = valsFeature[t];
+                double[] halfLeftProbs = new double[this.nCategories];
+                double[] halfRightProbs = new double[this.nCategories];
+                double cntLeft = 0;
+                double cntRight = 0;
+
+                #region count categories of samples left and right to current threshold
+                for (int s = 0; s < valsFeature.Count; s++)
+                {
+                    if (valsFeature[s] >= threshold)
+                    {
+                        halfLeftProbs[cats[s]]++;
+                        cntLeft++;
+                    }
+                    else
+                    {
+                        halfRightProbs[cats[s]]++;
+                        cntRight++;
+                    }
+                }
+                #endregion
+
+                #region compute divergence to randomly fitted classifier
+                double divergenceLeft = 0;
+                for (int i = 0; i < this.nCategories; i++)
+                {
+                    halfLeftProbs[i] /= cntLeft;
+                }
+                for (int i = 0; i < this.nCategories; i++)
+                {
+                    divergenceLeft += halfLeftProbs[i] * (1 - halfLeftProbs[i]);
+                }
+
+                double divergenceRight = 0;
+                for (int i = 0; i < this.nCategories; i++)
+                {
+                    halfRightProbs[i] /= cntRight;
+                }
+                for (int i = 0; i < this.nCategories; i++)
+                {
+                    divergenceRight += halfRightProbs[i] * (1 - halfRightProbs[i]);
+                }
+                #endregion
+
+                double gini = cntLeft * divergenceLeft + cntRight * divergenceRight;
+
+                if (gini < currentBestFeatureGini)
+                {
+                    currentBestFeatureGini = gini;
+                    currentThreshold = threshold;
+                }
+            }
+            #endregion
+            return currentBestFeatureGini;
         }
 
 
@@ -848,6 +879,10 @@ namespace LungSegUtil
             {
                 node.cosineClassifier = this.makeClassifierAndThreshold(sample, ref node.threshold, data, givenCategories);
             }
+            else if (rfMode == RFmode.EucDistGini)
+            {
+                node.meanVecEuc = this.makeMeanVecAndThreshold_EucDistGini(sample, ref node.threshold, data, givenCategories);
+            }
             else if (rfMode == RFmode.Gini)
             {
                 node.selectedFeature = this.findBestFeatureAndThreshold_Gini(sample, ref node.threshold, data, givenCategories, rnd);
@@ -871,6 +906,10 @@ namespace LungSegUtil
                 if (rfMode == RFmode.Cosine)
                 {
                     val = this.getCosine(node.cosineClassifier, data[pol]);
+                }
+                else if (rfMode == RFmode.EucDistGini)
+                {
+                    val = this.getEucDist(node.meanVecEuc, data[pol]);
                 }
                 else if ((rfMode == RFmode.Gini) || (rfMode == RFmode.Shannon))
                 {
