@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 
@@ -7,6 +11,45 @@ namespace LungSegUtil
 {
     public static class CompressedSerialization
     {
+        // binds only T and the types that its fields hold, so a binary file can build nothing else
+        private sealed class TypeOfFieldsBinder : SerializationBinder
+        {
+            private readonly HashSet<Type> allowedTypes = new HashSet<Type>();
+
+            public TypeOfFieldsBinder(Type type)
+            {
+                this.allow(type);
+            }
+
+            private void allow(Type type)
+            {
+                if ((type == null) || !this.allowedTypes.Add(type))
+                {
+                    return;
+                }
+                this.allow(type.GetElementType());
+                this.allow(type.BaseType);
+                foreach (Type argument in type.GetGenericArguments())
+                {
+                    this.allow(argument);
+                }
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    this.allow(field.FieldType);
+                }
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if ((type == null) || !this.allowedTypes.Contains(type))
+                {
+                    throw new SerializationException("Unexpected type in file: " + typeName);
+                }
+                return type;
+            }
+        }
+
         public static T Load<T>(this string path, bool binary = false)
         {
             try
@@ -25,6 +68,7 @@ namespace LungSegUtil
                         {
                             //binary version
                             var serializer = new BinaryFormatter();
+                            serializer.Binder = new TypeOfFieldsBinder(typeof(T));
                             return (T)serializer.Deserialize(decompressionStream);
                         }
                     }

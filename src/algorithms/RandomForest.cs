@@ -779,7 +779,7 @@ namespace LungSegUtil
                     }
                     #endregion
 
-                    double shannon = shannonLeft + shannonRight;
+                    double shannon = cntLeft * shannonLeft + cntRight * shannonRight;
 
                     if (shannon < currentBestFeatureShannon)
                     {
@@ -869,7 +869,7 @@ namespace LungSegUtil
         {
             Node node = new Node();
             #region set category
-            if (sample.Count == 1)
+            if (sample.Count == 1 || sample.All(sampleIndex => givenCategories[sampleIndex] == givenCategories[sample[0]]))
             {
                 node.category = givenCategories[sample[0]];
                 return node;

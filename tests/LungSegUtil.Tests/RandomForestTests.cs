@@ -66,7 +66,7 @@ namespace LungSegUtil.Tests
                 Assert.True(confusion[c, c] >= 13, "class " + c + " right " + confusion[c, c]);
             }
             Assert.Equal(new[] { set.labels.Count, 2 }, new[] { labels.GetLength(0), labels.GetLength(1) });
-            int agreeing = Enumerable.Range(0, set.labels.Count).Count(i => labels[i, 0] == set.labels[i] && labels[i, 1] > 0 && labels[i, 1] <= 1);
+            int agreeing = Enumerable.Range(0, set.labels.Count).Count(i => labels[i, 0] == set.labels[i] && labels[i, 1] >= 0 && labels[i, 1] <= 1);
             Assert.Equal(score * set.labels.Count, agreeing, 6);
         }
 
@@ -107,9 +107,31 @@ namespace LungSegUtil.Tests
             string path = tempFile(".xml.gz");
             forest.saveXmlForest(path);
             RandomForest loaded = RandomForest.readXmlForest(path);
+            RandomForest.ForestForSaving saved = path.Load<RandomForest.ForestForSaving>();
             File.Delete(path);
             Assert.Equal(mode, loaded.rfMode);
             Assert.Equal(new[] { 0, 1, 2 }, classifyProbes(loaded));
+            // a node whose samples share one category is a leaf, so trees on these well separated classes stay small
+            Assert.True(saved.meanNodesPerTree < 20, "nodes per tree " + saved.meanNodesPerTree);
+        }
+
+        [Fact]
+        public void ShannonSplitWeighsTheChildEntropiesByTheirSize()
+        {
+            // one feature, categories 0, 1 and 0 in blocks of ten: only a split between two blocks lowers the entropy
+            TrainingSet set = new TrainingSet();
+            for (int i = 1; i <= 30; i++)
+            {
+                set.features.Add(new double[] { i });
+                set.labels.Add((i > 10 && i <= 20) ? 1 : 0);
+            }
+            RandomForest forest = new RandomForest { rfMode = RFmode.Shannon };
+            forest.buildForest(set.features, set.labels, 1, true, 1, 0);
+            string path = tempFile(".xml.gz");
+            forest.saveXmlForest(path);
+            RandomForest.NodeWithIdxPtrs root = path.Load<RandomForest.ForestForSaving>().trees[0].idxNodes[0];
+            File.Delete(path);
+            Assert.Contains(root.threshold, new double[] { 11, 21 });
         }
 
         [Fact]
@@ -163,12 +185,15 @@ namespace LungSegUtil.Tests
         [Fact]
         public void PerformanceOnUnusedSamplesScoresTheLeftOutSamples()
         {
-            TrainingSet set = makeSet(15);
+            // the left out samples are the three probes and one probe with a wrong label
+            TrainingSet set = makeSet(10);
             List<int> trainingSample = Enumerable.Range(0, 30).ToList();
+            set.features.AddRange(probes.Append(probes[0]));
+            set.labels.AddRange(new[] { 0, 1, 2, 1 });
             RandomForest forest = new RandomForest();
             forest.buildForest(set.features, set.labels, 15, true, 0, 0, trainingSample);
             double ratio = forest.performanceOnUnusedSamples(set.features.ToArray(), set.labels.ToArray(), trainingSample);
-            Assert.Equal(1.0, ratio);
+            Assert.Equal(0.75, ratio);
         }
 
         [Fact]
@@ -186,6 +211,25 @@ namespace LungSegUtil.Tests
             }
             Assert.False(set.Save(Path.Combine(tempFile(""), "set.gz")));
             Assert.Null(tempFile(".gz").Load<TrainingSet>());
+
+            // a binary file naming a type that a TrainingSet does not hold is refused before that type is built
+            string other = tempFile(".gz");
+            Assert.True(new Counted().Save(other, true));
+            Assert.Null(other.Load<TrainingSet>(true));
+            File.Delete(other);
+            Assert.Equal(0, Counted.built);
+        }
+
+        [Serializable]
+        private class Counted
+        {
+            public static int built;
+
+            [OnDeserialized]
+            private void onDeserialized(StreamingContext context)
+            {
+                built++;
+            }
         }
     }
 }
