@@ -316,27 +316,27 @@ namespace LungSegUtil
             {
                 categoryLists[i] = new List<int>();
             }
-            foreach (int light in trainingSample)
+            foreach (int sampleIndex in trainingSample)
             {
-                categoryLists[givenCategories[light]].Add(light);
+                categoryLists[givenCategories[sampleIndex]].Add(sampleIndex);
             }
             List<int> randomSample = new List<int>();
             for (int k = 0; k < this.nCategories; k++)
             {
-                List<int> CategoryLightLayers = categoryLists[k];
-                int fillUpIndex = (int)Math.Round(randomSampleSizePerClass[k] * CategoryLightLayers.Count);
+                List<int> categorySamples = categoryLists[k];
+                int fillUpIndex = (int)Math.Round(randomSampleSizePerClass[k] * categorySamples.Count);
                 if (randomSampleSizePerClass[k] <= 0)
                 {
-                    fillUpIndex = (int)(this.randomSampleSize * CategoryLightLayers.Count);
+                    fillUpIndex = (int)(this.randomSampleSize * categorySamples.Count);
                 }
-                fillUpIndex = Math.Min(fillUpIndex, CategoryLightLayers.Count - 1);
+                fillUpIndex = Math.Min(fillUpIndex, categorySamples.Count - 1);
                 List<int> subSample = new List<int>();
                 while (subSample.Count < fillUpIndex)
                 {
-                    int rndidx = rnd.Next(CategoryLightLayers.Count);
-                    int smpl = CategoryLightLayers[rndidx];
+                    int rndidx = rnd.Next(categorySamples.Count);
+                    int smpl = categorySamples[rndidx];
                     subSample.Add(smpl);
-                    CategoryLightLayers.Remove(smpl);
+                    categorySamples.Remove(smpl);
                 }
                 randomSample.AddRange(subSample);
             }
@@ -371,9 +371,9 @@ namespace LungSegUtil
             {
                 categoryLists[i] = new List<int>();
             }
-            foreach (int light in trainingSample)
+            foreach (int sampleIndex in trainingSample)
             {
-                categoryLists[givenCategories[light]].Add(light);
+                categoryLists[givenCategories[sampleIndex]].Add(sampleIndex);
             }
             int[] costPerCategory = new int[nCategories];
             for (int i = 0; i < nCategories; i++)
@@ -411,10 +411,10 @@ namespace LungSegUtil
                 do
                 {
                     int rndidx = rnd.Next(categoryLists[i].Count);
-                    int cc = categoryLists[i][rndidx];
-                    if (!RandomSample.Contains(cc))
+                    int smpl = categoryLists[i][rndidx];
+                    if (!RandomSample.Contains(smpl))
                     {
-                        RandomSample.Add(cc);
+                        RandomSample.Add(smpl);
                         zaehler++;
                     }
                 }
@@ -442,9 +442,9 @@ namespace LungSegUtil
         private double[] makeClassifier(int[] sample, int[] givenCategories, double[][] data)
         {
             int[] counter = new int[this.nCategories];
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                counter[givenCategories[light]]++;
+                counter[givenCategories[sampleIndex]]++;
             }
             int choosenCategory = -1;
             int maxValue = -1;
@@ -457,20 +457,20 @@ namespace LungSegUtil
                 }
             }
             List<int> finalSample = new List<int>();
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                if (givenCategories[light] == choosenCategory)
+                if (givenCategories[sampleIndex] == choosenCategory)
                 {
-                    finalSample.Add(light);
+                    finalSample.Add(sampleIndex);
                 }
             }
             int numberOfFeatures = data[0].Length;
             double[] meanVec = new double[numberOfFeatures];
             for (int i = 0; i < numberOfFeatures; i++)
             {
-                foreach (int light in finalSample)
+                foreach (int sampleIndex in finalSample)
                 {
-                    meanVec[i] += data[light][i];
+                    meanVec[i] += data[sampleIndex][i];
                 }
             }
             double lengthVec = 0;
@@ -494,9 +494,9 @@ namespace LungSegUtil
         private double[] getMeanVecOfMajorityCategory(List<int> sample, List<double[]> data, List<int> givenCategories, out int choosenCategory)
         {
             int[] counter = new int[this.nCategories];
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                counter[givenCategories[light]]++;
+                counter[givenCategories[sampleIndex]]++;
             }
             choosenCategory = -1;
             int maxValue = -1;
@@ -509,20 +509,20 @@ namespace LungSegUtil
                 }
             }
             List<int> finalSample = new List<int>();
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                if (givenCategories[light] == choosenCategory)
+                if (givenCategories[sampleIndex] == choosenCategory)
                 {
-                    finalSample.Add(light);
+                    finalSample.Add(sampleIndex);
                 }
             }
             int numberOfFeatures = data[0].Length;
             double[] meanVec = new double[numberOfFeatures];
             for (int i = 0; i < numberOfFeatures; i++)
             {
-                foreach (int light in finalSample)
+                foreach (int sampleIndex in finalSample)
                 {
-                    meanVec[i] += data[light][i];
+                    meanVec[i] += data[sampleIndex][i];
                 }
                 meanVec[i] /= finalSample.Count;
             }
@@ -551,10 +551,10 @@ namespace LungSegUtil
             List<double> cosinesCategory = new List<double>();
             List<double> cosinesOutside = new List<double>();
             double cosine;
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                cosine = getCosine(meanVec, data[light]);
-                if (givenCategories[light] == choosenCategory)
+                cosine = getCosine(meanVec, data[sampleIndex]);
+                if (givenCategories[sampleIndex] == choosenCategory)
                 {
                     cosinesCategory.Add(cosine);
                 }
@@ -583,10 +583,10 @@ namespace LungSegUtil
             double[] meanVec = this.getMeanVecOfMajorityCategory(sample, data, givenCategories, out choosenCategory);
             List<double> distances = new List<double>();
             List<int> cats = new List<int>();
-            foreach (int light in sample)
+            foreach (int sampleIndex in sample)
             {
-                distances.Add(this.getEucDist(meanVec, data[light]));
-                cats.Add(givenCategories[light]);
+                distances.Add(this.getEucDist(meanVec, data[sampleIndex]));
+                cats.Add(givenCategories[sampleIndex]);
             }
             this.findBestThreshold_Gini(distances, cats, ref threshold);
             return meanVec;
@@ -900,20 +900,20 @@ namespace LungSegUtil
 
             int counter = 0;
             double val;
-            foreach (int pol in sample)
+            foreach (int sampleIndex in sample)
             {
                 val = -1;
                 if (rfMode == RFmode.Cosine)
                 {
-                    val = this.getCosine(node.cosineClassifier, data[pol]);
+                    val = this.getCosine(node.cosineClassifier, data[sampleIndex]);
                 }
                 else if (rfMode == RFmode.EucDistGini)
                 {
-                    val = this.getEucDist(node.meanVecEuc, data[pol]);
+                    val = this.getEucDist(node.meanVecEuc, data[sampleIndex]);
                 }
                 else if ((rfMode == RFmode.Gini) || (rfMode == RFmode.Shannon))
                 {
-                    val = data[pol][node.selectedFeature];
+                    val = data[sampleIndex][node.selectedFeature];
                 }
 
                 if (val >= node.threshold)
@@ -1239,15 +1239,15 @@ namespace LungSegUtil
             int correct = 0;
             int total = 0;
             object myLock = new object();
-            Parallel.For(0, data.Count, cc =>
+            Parallel.For(0, data.Count, sampleIndex =>
             {
                 int identifiedCategory = 0;
-                int bestVal = nCategoriesCounter[cc, identifiedCategory];
+                int bestVal = nCategoriesCounter[sampleIndex, identifiedCategory];
                 for (int j = 0; j < this.nCategories; j++)
                 {
-                    if (nCategoriesCounter[cc, j] > bestVal)
+                    if (nCategoriesCounter[sampleIndex, j] > bestVal)
                     {
-                        bestVal = nCategoriesCounter[cc, j];
+                        bestVal = nCategoriesCounter[sampleIndex, j];
                         identifiedCategory = j;
                     }
                 }
@@ -1255,9 +1255,9 @@ namespace LungSegUtil
                 int secondBestVal = 0;
                 for (int j = 0; j < this.nCategories; j++)
                 {
-                    if ((j != identifiedCategory) && (nCategoriesCounter[cc, j] > secondBestVal))
+                    if ((j != identifiedCategory) && (nCategoriesCounter[sampleIndex, j] > secondBestVal))
                     {
-                        secondBestVal = nCategoriesCounter[cc, j];
+                        secondBestVal = nCategoriesCounter[sampleIndex, j];
                     }
                 }
                 double oobProb = 0;
@@ -1265,17 +1265,17 @@ namespace LungSegUtil
                 {
                     oobProb = 1.0 - (double)secondBestVal / (double)bestVal;
                 }
-                oobLabels[cc, 0] = identifiedCategory;
-                oobLabels[cc, 1] = oobProb;
+                oobLabels[sampleIndex, 0] = identifiedCategory;
+                oobLabels[sampleIndex, 1] = oobProb;
 
                 lock (myLock)
                 {
-                    if (identifiedCategory == givenCategories[cc])
+                    if (identifiedCategory == givenCategories[sampleIndex])
                     {
                         correct++;
                     }
                     total++;
-                    oobMatrix[identifiedCategory, givenCategories[cc]]++;
+                    oobMatrix[identifiedCategory, givenCategories[sampleIndex]]++;
                 }
             });
             outofBagConfusionMatrix = oobMatrix;
