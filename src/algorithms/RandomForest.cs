@@ -861,7 +861,7 @@ namespace LungSegUtil
             {
                 Console.WriteLine("??");
             }
-            double threshold = (maxCos + minCos) / (double)2.0;
+            double threshold = (maxCos + minCos) / 2.0;
             return threshold;
         }
 
@@ -1053,9 +1053,8 @@ namespace LungSegUtil
                 trainingSample.Add(i);
             }
 
-            double[] RFrandomSampleSizePerClass = null;
             double[,] outofBagConfusionMatrix, outofBagLabels;
-            return this.buildForestParallel(data, givenCategories, nNumberOfTrees, false, 0, 0, RFrandomSampleSizePerClass, out outofBagConfusionMatrix, out outofBagLabels, trainingSample);
+            return this.buildForestParallel(data, givenCategories, nNumberOfTrees, false, 0, 0, null, out outofBagConfusionMatrix, out outofBagLabels, trainingSample);
         }
 
         public double buildForestParallel(List<double[]> data, List<int> givenCategories, int nNumberOfTrees, bool fixedSeed, double inRandomSampleSize, double inRandomFeatureSize, double[] RFrandomSampleSizePerClass, out double[,] outofBagConfusionMatrix, out double[,] outofBagLabels)
@@ -1087,7 +1086,7 @@ namespace LungSegUtil
 
             int sizeOfRandomSample = (int)(this.randomSampleSize * trainingSample.Count);
 
-            this.nCategories = givenCategories.ToList().Max() + 1;
+            this.nCategories = givenCategories.Max() + 1;
             Random rnd = new Random();
             if (fixedSeed)
             {
@@ -1122,7 +1121,6 @@ namespace LungSegUtil
             }
             Console.WriteLine("done building forest");
 
-            double ratioCorrect = 0;
             int correct = 0;
             int total = 0;
             for (int i = 0; i < data.Count; i++)
@@ -1144,8 +1142,7 @@ namespace LungSegUtil
                 total++;
             }
             Console.WriteLine("Total = {0,3}, correct = {1,3}, ratio = {2:f}", total, correct, ((double)correct / (double)total));
-            ratioCorrect = (double)correct / (double)total;
-            return ratioCorrect;
+            return (double)correct / (double)total;
         }
 
 
@@ -1175,7 +1172,7 @@ namespace LungSegUtil
 
             int sizeOfRandomSample = (int)(this.randomSampleSize * trainingSample.Count);
 
-            this.nCategories = givenCategories.ToList().Max() + 1;
+            this.nCategories = givenCategories.Max() + 1;
 
             int[,] nCategoriesCounter = new int[data.Count, this.nCategories];
 
@@ -1209,7 +1206,7 @@ namespace LungSegUtil
                 }
 
 
-                this.treeList[i] = (this.nodeFactory(RandomSample, data, givenCategories, rnd2));
+                this.treeList[i] = this.nodeFactory(RandomSample, data, givenCategories, rnd2);
                 Node currentTree = this.treeList[i];
                 if (currentTree.category == null)
                 {
@@ -1233,7 +1230,6 @@ namespace LungSegUtil
 
             Console.WriteLine("done building forest {0} trees", treeList.Count);
 
-            double outofBagScore = 0;
             double[,] oobMatrix = new double[this.nCategories, this.nCategories];
             double[,] oobLabels = new double[data.Count, 2];
             int correct = 0;
@@ -1305,8 +1301,7 @@ namespace LungSegUtil
             Console.WriteLine();
             Console.WriteLine("total {0}  correct {1}  ratio {2}", total, correct, ((double)correct / (double)total).ToString("0.00"));
             Console.WriteLine("---------------------------------------");
-            outofBagScore = (double)correct / (double)total;
-            return outofBagScore;
+            return (double)correct / (double)total;
         }
 
 
@@ -1338,12 +1333,12 @@ namespace LungSegUtil
                 }
             }
             classProbs = new double[this.nCategories];
-            double totalNodes = nCategoriesCounter.ToList().Sum();
+            double totalNodes = nCategoriesCounter.Sum();
             if (totalNodes > 0)
             {
                 for (int k = 0; k < this.nCategories; k++)
                 {
-                    classProbs[k] = (double)nCategoriesCounter[k] / (double)totalNodes;
+                    classProbs[k] = nCategoriesCounter[k] / totalNodes;
                 }
             }
             return choosenCategory;
@@ -1387,12 +1382,12 @@ namespace LungSegUtil
                 }
             }
             classProbs = new double[this.nCategories];
-            double totalNodes = nCategoriesCounter.ToList().Sum();
+            double totalNodes = nCategoriesCounter.Sum();
             if (totalNodes > 0)
             {
                 for (int k = 0; k < this.nCategories; k++)
                 {
-                    classProbs[k] = (double)nCategoriesCounter[k] / (double)totalNodes;
+                    classProbs[k] = nCategoriesCounter[k] / totalNodes;
                 }
             }
             return choosenCategory;
