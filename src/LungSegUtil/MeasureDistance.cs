@@ -7,8 +7,8 @@ namespace LungSegUtil
     /// none means not specified,
     /// Gini means that by using the Gini Impurity
     /// Shannon means that by using the Shannon Entropy
-    /// [[Gini + EDist] means that by using a combination of Gini Impurity and Euclid Distance
-    /// Cos means that by using cosine distance
+    /// EucDistGini means that by using a combination of Gini Impurity and Euclid Distance
+    /// Cosine means that by using cosine distance
     /// </summary>
     public enum RFmode
     {
